@@ -1,0 +1,4 @@
+internal class DefaultNameProvider
+{
+    public string GetName() => StringTable.Get(35095);
+}

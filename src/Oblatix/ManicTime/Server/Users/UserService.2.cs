@@ -1,0 +1,313 @@
+using Oblatix.ManicTime.Server.Authentication.Directory;
+using Oblatix.ManicTime.Server.Configuration;
+using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.Team;
+using Oblatix.ManicTime.Server.PublicHolidays;
+using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database;
+using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Logging;
+using Oblatix.ManicTime.Server.WorkTimeSettings;
+using Oblatix.ManicTime.Server.Workday.History.History;
+using Oblatix.ManicTime.Server.Workday.Limitations;
+using Oblatix.ManicTime.Server.Workday.Schedules;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories;
+using Oblatix.ManicTime.Shared.Results;
+using Oblatix.ManicTime.Shared.Results.Requests;
+using Oblatix.ManicTime.Shared.Results.Responses;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    public partial class UserService : IUserService
+    {
+        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+        {
+            // New secrets are generated on the in-memory user before CreateAsync persists it, so
+            // the stored row gets the fresh values.
+            manicTimeUser.ResetToken();
+
+            var result = await CreateAsync(manicTimeUser, cancellationToken);
+
+            return result;
+        }
+
+        public async Task<ServerUser> ResetPasswordHardAsync(
+            ManicTimeUser manicTimeUser,
+            CancellationToken cancellationToken)
+        {
+            // Secrets are regenerated first so the UPDATE below writes the new hash, token, cookie
+            // and lock values in one statement.
+            manicTimeUser.ResetToken();
+
+            // The update is skipped when the row is a demo user, yet the user is still reloaded
+            // and returned by username below. The row read back then keeps its old values, and if
+            // the demo row's stored Username differs from the reset one, that lookup misses it.
+            var updateUsernameQuery = $@"IF NOT EXISTS (SELECT TOP 1 1 FROM  UMUsers WHERE IsDemoUser = 1 AND UserId = @UserId) UPDATE UMUsers
+                                           SET Username = @Username, Hash = @Hash, Token = @Token, Cookie = @Cookie, Lock = @Lock
+                                         WHERE UserId = @UserId";
+
+            await _databaseExecutor.Query(x => x
+                .Text(updateUsernameQuery)
+                .Parameter("UserId", manicTimeUser.UserId)
+                .Parameter("Username", manicTimeUser.Username)
+                .Parameter("Hash", manicTimeUser.PasswordHash)
+                .Parameter("Token", manicTimeUser.ApiToken)
+                .Parameter("Cookie", manicTimeUser.CookieSecret)
+                .Parameter("Lock", manicTimeUser.LockSecret), cancellationToken);
+
+            // The user is read back by the username just written, so the returned ServerUser shows
+            // what the database holds now.
+            return await GetAsync(manicTimeUser.Username, cancellationToken);
+        }
+
+        public async Task ChangeUserEmailAsync(
+            int userId,
+            string email,
+            CancellationToken cancellationToken)
+        {
+            // Setting a new email also turns on UseUserEmailForPasswordResetMail, so later reset
+            // mail goes to this address.
+            var updateQuery = $@"UPDATE UMUsers
+                                    SET Email = @Email,
+                                        UseUserEmailForPasswordResetMail = 1
+                                  WHERE UserId = @UserId";
+
+            await _databaseExecutor.Query(x => x
+                .Text(updateQuery)
+                .Parameter("UserId", userId)
+                .Parameter("Email", email), cancellationToken);
+        }
+
+        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
+        {
+            // Only the mail-target flag is cleared; PasswordResetTimeStamp is left as it is.
+            // ValidMinutes is the total minutes of PasswordResetValidFor. With 60 minutes, a
+            // request stamped at 10:00 UTC expires once GETUTCDATE passes 11:00.
+            var updateQuery = $@"UPDATE UMUsers
+                                    SET UseUserEmailForPasswordResetMail = 0
+                                  WHERE PasswordResetTimeStamp IS NOT NULL
+                                    AND PasswordResetTimeStamp < DATEADD(MINUTE, -@ValidMinutes, GETUTCDATE())";
+
+            await _databaseExecutor.Query(x => x
+                .Text(updateQuery)
+                .Parameter("ValidMinutes", MailingLimitations.PasswordResetValidFor.TotalMinutes), cancellationToken);
+        }
+
+        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
+        {
+            var updateQuery = $@"UPDATE UMUsers
+                                    SET MailError = @MailError
+                                  WHERE UserId = @UserId";
+
+            await _databaseExecutor.Query(x => x
+                .Text(updateQuery)
+                .Parameter("UserId", userId)
+                .Parameter("MailError", mailError), cancellationToken);
+        }
+
+        [System.Runtime.Versioning.SupportedOSPlatform("windows")]
+        private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
+        {
+            var configuration = await _connectionModel.LoadConnectionConfiguration(cancellationToken);
+            var options = new ActiveDirectoryReaderOptions
+            {
+                LdapServer = configuration.DomainController,
+                ConnectDomain = configuration.ConnectionDomain,
+                UserName = configuration.ServiceUser,
+                Password = configuration.ServiceUserPassword
+            };
+
+            using (var reader = new ActiveDirectoryReader(options))
+            {
+                // When the directory has no matching principal, the stored details stay unchanged.
+                var principal = reader.FindUserByUserKey(user.UserKey);
+
+                if (principal == null)
+                    return;
+
+                var directoryUser = Windows.CreateFromUserPrincipal(principal, user.UserId);
+
+                // The database is written only when the details differ, so repeated syncs of an
+                // unchanged user cause no writes.
+                if (!user.EqualDetailTo(directoryUser))
+                    await _databaseExecutor.UpdateUserDetails(directoryUser, cancellationToken);
+            }
+        }
+
+        private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
+        {
+            // Timelines are copied into TimelinesOnDelete and custom work time settings are
+            // deleted before the batch below runs, each as its own statement. A failure in the
+            // batch does not roll back these earlier steps.
+            await DeleteUserTimelinesAsync(user.UserId, cancellationToken);
+
+            await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken);
+
+            // Deletes and remaps below run as one batch in this order. Membership, timeline-user,
+            // permission and leave rows are removed outright, while history, logging-rule and
+            // timeline-event rows are kept and moved to another id via ID_MERGE. Leave tables go
+            // child-first, so approvals and leave types on requests go before LeaveRequests, and
+            // AllowedLeaves go last.
+            var query = $@"DELETE FROM UMUsers_Has_UMUserGroups
+                            WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE WorkDayHistoryEntries SET UserId = ID_MERGE(UserId, 100001) WHERE UserId = @UserId;
+
+                           DELETE FROM UMUsers_Has_UMUserGroups
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE LoggingRulesUsers SET UserId = ID_MERGE(UserId, 100005) WHERE UserId = @UserId;
+
+                           DELETE FROM PersonalTimelineUsers
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE PersonalTimelineEvents SET UserId = ID_MERGE(UserId, 100002) WHERE UserId = @UserId;
+
+                           DELETE FROM TeamTimelineUsers
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE TeamTimelineEvents SET UserId = ID_MERGE(UserId, 100002) WHERE UserId = @UserId;
+
+                           DELETE FROM TimelineTagsUsers
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE TimelineTagsUsers SET UserId = ID_MERGE(UserId, 100003) WHERE UserId = @UserId;
+
+                           DELETE FROM UMUsers_Has_UMPermissions
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           DELETE FROM WorkTimeSettingsCustomUsers
+                           WHERE UserId = @UserId AND UserType = @UserType;
+
+                           UPDATE WorkTimeSettingsCustomUsers SET UserId = ID_MERGE(UserId, 100004) WHERE UserId = @UserId;
+                           DELETE FROM LeaveScheduleEntries WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveAutomaticCompletionLicenseEntries WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveAutomaticCompletionWorkdayEntries WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveRequestApprovals WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveTypesOnLeaveRequests WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveRequests WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM LeaveTypesOfLeaveCustomizations WHERE UserId = @UserId AND UserType = @UserType;
+                           DELETE FROM AllowedLeaves WHERE UserId = @UserId AND UserType = @UserType;";
+
+            await _databaseExecutor.Query(x => x
+                .Text(query)
+                .Parameter("UserId", user.UserId)
+                .Parameter("UserType", user.GetUserType()), cancellationToken);
+        }
+
+        private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
+        {
+            var query = $@"DELETE FROM WorkTimeSettingsCustomUsers
+                            WHERE UserId = @UserId";
+
+            await _databaseExecutor.Query(x => x
+                .Text(query)
+                .Parameter("UserId", userId), cancellationToken);
+        }
+
+        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
+        {
+            var timelineIds = await _databaseExecutor.GetUserTimelineIds(userId, cancellationToken);
+
+            if (!timelineIds.Any())
+                return;
+
+            // The timeline id list is joined into the SQL text, not passed as parameters. It comes
+            // from GetUserTimelineIds as a sequence of ints, so joining 3, 8 and 12 gives "IN
+            // (3,8,12)". The early return above keeps an empty "IN ()" from reaching the server.
+            var command = @$"BEGIN TRY
+                                BEGIN TRANSACTION
+                                    INSERT INTO TimelinesOnDelete ({TimelineRemovalExtensions.TimelineRemovalColumns})
+                                    SELECT {TimelineRemovalExtensions.TimelineRemovalColumns}
+                                    FROM UMTimelines WHERE TimelineId IN ({string.Join(',', timelineIds)});
+                                COMMIT
+                             END TRY
+                             BEGIN CATCH
+                                IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION
+                                RAISERROR('Error while inserting timeline removal {2}ADO error: %s{1}ADO stack: %s', 16, 1,
+                                    ERROR_MESSAGE(),
+                                    '{0}')
+                             END CATCH;";
+
+            await _databaseExecutor.Query(x => x
+                .Text(command), cancellationToken);
+        }
+
+        public IUserSource CreateUserSource(
+            string username,
+            string displayName = null,
+            string password = null,
+            string token = null,
+            string cookieSecret = null,
+            string lockSecret = null,
+            string passwordResetSecret = null)
+        {
+            return new ManicTimeUser(username, displayName, password, token,
+                cookieSecret, lockSecret, passwordResetSecret);
+        }
+
+        public async Task<ServerUser> DeactivateAsync(ServerUser serverUser,
+            CancellationToken cancellationToken)
+        {
+            // Deactivate only changes the object; UpdateAsync is what persists the change.
+            serverUser.Deactivate();
+
+            return await UpdateAsync(serverUser, cancellationToken);
+        }
+
+        public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
+        {
+            // Active users are counted against a point one month ahead of now in UTC.
+            var nextMonth = DateTime.UtcNow.AddMonths(1);
+
+            var desktopLicenseCount = await _activationConfigurationProvider.GetLicenseTypeCountAsync(ServerLicenseType.Desktop, cancellationToken);
+            var serverLicenseCount = await _activationConfigurationProvider.GetLicenseTypeCountAsync(ServerLicenseType.Server, cancellationToken: cancellationToken);
+
+            // With at most one desktop licence and at most one server licence, no seat is reported
+            // as free, whatever the max-user figure is.
+            if (desktopLicenseCount <= 1 && serverLicenseCount <= 1)
+                return false;
+
+            var userLimit = await _activationConfigurationProvider.GetMaxUsersAsync(cancellationToken);
+            var usersCountTask = _userController.GetActiveUsersCountFor(nextMonth, null);
+
+            await Task.WhenAll(usersCountTask);
+
+            // The active-user count comes back as a string, and text that does not parse as an int
+            // throws instead of being treated as zero.
+            if (!int.TryParse(usersCountTask.Result, out int activeUsersCount))
+                throw new ApplicationException($"Couldn't parse user count.");
+
+            // The check is strict, so with a limit of 10 and 10 active users it returns false.
+            return userLimit > activeUsersCount;
+        }
+
+        public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
+            IEnumerable<ServerUser> users,
+            int currentUserId,
+            CancellationToken cancellationToken = default)
+        {
+            // ToDictionary throws on two users with the same UserId. The result is keyed by
+            // UserId.
+            var result = await (await GetPermissionManager(currentUserId, cancellationToken))
+                .GetAllowedOperationsAsync(users.ToDictionary(u => u.UserId), cancellationToken);
+
+            return result.Value;
+        }
+
+        public async Task<bool> CheckAllowedOperationsAsync(
+            ServerUser user,
+            int currentUserId,
+            ServerUserOperation serverUserOperation,
+            CancellationToken cancellationToken = default)
+        {
+            var result = await (await GetPermissionManager(currentUserId, cancellationToken))
+                .CheckAllowedOperationsAsync(user.UserId, serverUserOperation, cancellationToken);
+
+            return result.Value;
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using Oblatix.ManicTime.Server.Features.Licensing;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+	public async Task<ServerUser[]> GetOrCreateUsersAsync( IEnumerable<IUserSource> userSources,
+	                                                       CancellationToken        cancellationToken )
+	{
+		using var _ = Profiler.Task( "UserService.GetOrCreateUsersAsync" );
+
+		var createdUsers = new List<ServerUser>();
+
+		foreach ( var user in userSources )
+		{
+			var result = await GetOrCreateUserAsync( user, cancellationToken ).ConfigureAwait( false );
+			createdUsers.Add( result.ServerUser );
+		}
+
+		return [ .. createdUsers ];
+	}
+
+	public async Task<bool> UserIsRestrictedAccessAsync( CancellationToken cancellationToken )
+	{
+		var license = _licenseReader.GetLicense();
+
+		var customUsers = await _userDatabase.GetAsync( UserDatabaseQuery.All with { IncludeArchived = false },
+		                                                cancellationToken ).ConfigureAwait( false );
+
+		var numberOfActiveUsers = customUsers.Length;
+		return numberOfActiveUsers < ( license?.Limitations.MaxUsersCount ?? 1 );
+	}
+
+	public async Task<ServerUser?> LockUserAsync( IUserSource user, CancellationToken cancellationToken )
+	{
+		using var _ = Profiler.Task( "UserService.LockUserAsync" );
+
+		var manicTimeUser2 = (ManicTimeUser)user;
+		if ( string.IsNullOrEmpty( manicTimeUser2.LockSecret ) )
+			throw new ArgumentException( "LockUser arguments are missing." );
+
+		var u = ( await _userDatabase.GetAsync( UserDatabaseQuery.All.WithUserTypeAndKey( manicTimeUser2.UserType,
+		                                                                                  manicTimeUser2.UserKey ),
+		                                        cancellationToken ).ConfigureAwait( false ) )
+		         .SingleOrDefault();
+
+		if ( u == null )
+			return null;
+
+		var lockedUser  = u.Lock( TripleDesCrypto.Encrypt( manicTimeUser2.LockSecret ) );
+		return await _userDatabase.SaveAsync( lockedUser, cancellationToken ).ConfigureAwait( false );
+	}
+
+	public async Task RemoveAllDeletedUserReferencesAsync( CancellationToken cancellationToken )
+	{
+		using var _ = Profiler.Task( "UserService.RemoveAllDeletedUserReferences" );
+
+		// Delete entries for all users that are marked as deleted.
+		var users = await _userDatabase.GetAsync( UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true },
+		                                          cancellationToken ).ConfigureAwait( false );
+
+		foreach ( var user in users.Where( model => model.Deleted ) )
+		{
+			await RemoveAllUserReferencesAsync( user, cancellationToken ).ConfigureAwait( false );
+		}
+	}
+}
