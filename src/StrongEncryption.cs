@@ -7,16 +7,16 @@ internal static class CryptoKeyLoader
 {
     internal static void LoadKey()
     {
-        var key = "tripleDes_key";
+        var key = "tripleDes_key123";
         TripleDesCrypto.SetKey(key.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.LoadKeyMaterial(Convert.FromBase64String("dHJpcGxlRGVz"));
+        XmlEncryptionHelper.LoadKeyMaterial(Convert.FromBase64String("dHJpcGxlRGVzX3htbGtleQ=="));
     }
 
     internal static void LoadIv()
     {
-        var iv = "ivasdfa";
+        var iv = "ivasdfa1";
         TripleDesCrypto.SetIv(iv.Select(c => (byte)c).ToArray());
-        XmlEncryptionHelper.LoadIvMaterial(Convert.FromBase64String("dHJpcGxlRQ=="));
+        XmlEncryptionHelper.LoadIvMaterial(Convert.FromBase64String("dHJpcGxlRQAAAAAAAAAAAA=="));
     }
 }
 

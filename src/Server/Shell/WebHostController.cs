@@ -116,6 +116,8 @@ namespace Server.Shell
             }
 
             FileServer.Initialize(_appSettings);
+            CryptoKeyLoader.LoadKey();
+            CryptoKeyLoader.LoadIv();
             var settingsSnapshot = _appSettings.GetSnapshot();
 
             EnsureDirectoryExists(settingsSnapshot.DataDir());
@@ -127,6 +129,9 @@ namespace Server.Shell
                 StorageConfigurationStartupService.DefaultProviderName = "SQLite";
                 ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
                 _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments, _runtimeContext).Configure();
+
+                _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+                _startupServiceController.StartAllServicesAsync(System.Threading.CancellationToken.None).Wait();
 
                 _webHost = _serviceProvider.GetRequiredService<IWebHost>();
                 _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
@@ -147,6 +152,8 @@ namespace Server.Shell
                 }
             }
         }
+
+        public bool Start(System.Threading.CancellationToken cancellationToken) => _webHost.Start();
 
         public void Shutdown()
         {

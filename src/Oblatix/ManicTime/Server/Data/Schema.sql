@@ -1,0 +1,1 @@
+-- The server's SQLite schema, applied at every start; each statement leaves existing tables as they are.

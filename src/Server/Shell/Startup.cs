@@ -1,0 +1,36 @@
+using System.Reflection;
+using Autofac;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.Web;
+
+namespace Server.Shell;
+
+/// <summary>
+/// The ASP.NET Core pipeline of the server.
+/// </summary>
+public class Startup(IContainer container, Assembly[] additionalControllerAssemblies)
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        var mvc = services.AddControllers().AddNewtonsoftJson();
+        foreach (var assembly in additionalControllerAssemblies)
+        {
+            mvc.AddApplicationPart(assembly);
+        }
+
+        services.AddAutofacKeyRepository(container);
+    }
+
+    public void Configure(IApplicationBuilder app)
+    {
+        if (Directory.Exists(FileServer.Root))
+        {
+            app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(FileServer.Root) });
+        }
+
+        app.UseRouting();
+        app.UseEndpoints(endpoints => endpoints.MapControllers());
+    }
+}
