@@ -23,91 +23,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            // New secrets are generated on the in-memory user before CreateAsync persists it, so
-            // the stored row gets the fresh values.
-            manicTimeUser.ResetToken();
-
-            var result = await CreateAsync(manicTimeUser, cancellationToken);
-
-            return result;
-        }
-
-        public async Task<ServerUser> ResetPasswordHardAsync(
-            ManicTimeUser manicTimeUser,
-            CancellationToken cancellationToken)
-        {
-            // Secrets are regenerated first so the UPDATE below writes the new hash, token, cookie
-            // and lock values in one statement.
-            manicTimeUser.ResetToken();
-
-            // The update is skipped when the row is a demo user, yet the user is still reloaded
-            // and returned by username below. The row read back then keeps its old values, and if
-            // the demo row's stored Username differs from the reset one, that lookup misses it.
-            var updateUsernameQuery = $@"IF NOT EXISTS (SELECT TOP 1 1 FROM  UMUsers WHERE IsDemoUser = 1 AND UserId = @UserId) UPDATE UMUsers
-                                           SET Username = @Username, Hash = @Hash, Token = @Token, Cookie = @Cookie, Lock = @Lock
-                                         WHERE UserId = @UserId";
-
-            await _databaseExecutor.Query(x => x
-                .Text(updateUsernameQuery)
-                .Parameter("UserId", manicTimeUser.UserId)
-                .Parameter("Username", manicTimeUser.Username)
-                .Parameter("Hash", manicTimeUser.PasswordHash)
-                .Parameter("Token", manicTimeUser.ApiToken)
-                .Parameter("Cookie", manicTimeUser.CookieSecret)
-                .Parameter("Lock", manicTimeUser.LockSecret), cancellationToken);
-
-            // The user is read back by the username just written, so the returned ServerUser shows
-            // what the database holds now.
-            return await GetAsync(manicTimeUser.Username, cancellationToken);
-        }
-
-        public async Task ChangeUserEmailAsync(
-            int userId,
-            string email,
-            CancellationToken cancellationToken)
-        {
-            // Setting a new email also turns on UseUserEmailForPasswordResetMail, so later reset
-            // mail goes to this address.
-            var updateQuery = $@"UPDATE UMUsers
-                                    SET Email = @Email,
-                                        UseUserEmailForPasswordResetMail = 1
-                                  WHERE UserId = @UserId";
-
-            await _databaseExecutor.Query(x => x
-                .Text(updateQuery)
-                .Parameter("UserId", userId)
-                .Parameter("Email", email), cancellationToken);
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            // Only the mail-target flag is cleared; PasswordResetTimeStamp is left as it is.
-            // ValidMinutes is the total minutes of PasswordResetValidFor. With 60 minutes, a
-            // request stamped at 10:00 UTC expires once GETUTCDATE passes 11:00.
-            var updateQuery = $@"UPDATE UMUsers
-                                    SET UseUserEmailForPasswordResetMail = 0
-                                  WHERE PasswordResetTimeStamp IS NOT NULL
-                                    AND PasswordResetTimeStamp < DATEADD(MINUTE, -@ValidMinutes, GETUTCDATE())";
-
-            await _databaseExecutor.Query(x => x
-                .Text(updateQuery)
-                .Parameter("ValidMinutes", MailingLimitations.PasswordResetValidFor.TotalMinutes), cancellationToken);
-        }
-
-        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-        {
-            var updateQuery = $@"UPDATE UMUsers
-                                    SET MailError = @MailError
-                                  WHERE UserId = @UserId";
-
-            await _databaseExecutor.Query(x => x
-                .Text(updateQuery)
-                .Parameter("UserId", userId)
-                .Parameter("MailError", mailError), cancellationToken);
-        }
-
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
         private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
         {
@@ -206,34 +121,6 @@ namespace Oblatix.ManicTime.Server.Users
             await _databaseExecutor.Query(x => x
                 .Text(query)
                 .Parameter("UserId", userId), cancellationToken);
-        }
-
-        private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-        {
-            var timelineIds = await _databaseExecutor.GetUserTimelineIds(userId, cancellationToken);
-
-            if (!timelineIds.Any())
-                return;
-
-            // The timeline id list is joined into the SQL text, not passed as parameters. It comes
-            // from GetUserTimelineIds as a sequence of ints, so joining 3, 8 and 12 gives "IN
-            // (3,8,12)". The early return above keeps an empty "IN ()" from reaching the server.
-            var command = @$"BEGIN TRY
-                                BEGIN TRANSACTION
-                                    INSERT INTO TimelinesOnDelete ({TimelineRemovalExtensions.TimelineRemovalColumns})
-                                    SELECT {TimelineRemovalExtensions.TimelineRemovalColumns}
-                                    FROM UMTimelines WHERE TimelineId IN ({string.Join(',', timelineIds)});
-                                COMMIT
-                             END TRY
-                             BEGIN CATCH
-                                IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION
-                                RAISERROR('Error while inserting timeline removal {2}ADO error: %s{1}ADO stack: %s', 16, 1,
-                                    ERROR_MESSAGE(),
-                                    '{0}')
-                             END CATCH;";
-
-            await _databaseExecutor.Query(x => x
-                .Text(command), cancellationToken);
         }
 
         public IUserSource CreateUserSource(

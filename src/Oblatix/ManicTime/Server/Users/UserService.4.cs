@@ -39,22 +39,6 @@ namespace Oblatix.ManicTime.Server.Users
             return await _userDatabase.SaveAsync(forgottenPasswordUser, cancellationToken).ConfigureAwait(false);
         }
 
-        public async Task DeleteAsync(int userId, CancellationToken cancellationToken = default)
-        {
-            using var profiler = Profiler.Task("UserService.Delete");
-
-            var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
-
-            var serverUser = users.SingleOrDefault();
-            if (serverUser != null &&
-                !serverUser.Deleted)
-            {
-                serverUser = await _userDatabase.SaveAsync(serverUser.Delete(), cancellationToken).ConfigureAwait(false);
-
-                await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
-            }
-        }
-
         private async Task DeleteCustomWorkTimeAsync(int userId, CancellationToken cancellationToken)
         {
             var appSettingsSnapshot = _globalAppSettings.GetSnapshot();

@@ -7,22 +7,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-	public async Task<ServerUser[]> GetOrCreateUsersAsync( IEnumerable<IUserSource> userSources,
-	                                                       CancellationToken        cancellationToken )
-	{
-		using var _ = Profiler.Task( "UserService.GetOrCreateUsersAsync" );
-
-		var createdUsers = new List<ServerUser>();
-
-		foreach ( var user in userSources )
-		{
-			var result = await GetOrCreateUserAsync( user, cancellationToken ).ConfigureAwait( false );
-			createdUsers.Add( result.ServerUser );
-		}
-
-		return [ .. createdUsers ];
-	}
-
 	public async Task<bool> UserIsRestrictedAccessAsync( CancellationToken cancellationToken )
 	{
 		var license = _licenseReader.GetLicense();
@@ -52,19 +36,5 @@ public partial class UserService : IUserService
 
 		var lockedUser  = u.Lock( TripleDesCrypto.Encrypt( manicTimeUser2.LockSecret ) );
 		return await _userDatabase.SaveAsync( lockedUser, cancellationToken ).ConfigureAwait( false );
-	}
-
-	public async Task RemoveAllDeletedUserReferencesAsync( CancellationToken cancellationToken )
-	{
-		using var _ = Profiler.Task( "UserService.RemoveAllDeletedUserReferences" );
-
-		// Delete entries for all users that are marked as deleted.
-		var users = await _userDatabase.GetAsync( UserDatabaseQuery.All with { IncludeMarkedAsDeleted = true },
-		                                          cancellationToken ).ConfigureAwait( false );
-
-		foreach ( var user in users.Where( model => model.Deleted ) )
-		{
-			await RemoveAllUserReferencesAsync( user, cancellationToken ).ConfigureAwait( false );
-		}
 	}
 }
