@@ -3,6 +3,7 @@ using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Web;
 
 namespace Server.Shell;
@@ -21,6 +22,8 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         }
 
         services.AddAutofacKeyRepository(container);
+        services.AddApplicationInsightsTelemetry();
+        services.AddOptions<AppInsightsSamplingSettings>().BindConfiguration("AppInsightsSampling");
     }
 
     public void Configure(IApplicationBuilder app)
@@ -30,6 +33,7 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
             app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(FileServer.Root) });
         }
 
+        app.ConfigureAppInsights();
         app.UseRouting();
         app.UseEndpoints(endpoints => endpoints.MapControllers());
     }
