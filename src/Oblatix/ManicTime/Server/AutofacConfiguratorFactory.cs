@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -41,6 +42,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
 
         builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterUsers();
         return factory;
     }
 
