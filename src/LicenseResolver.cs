@@ -1,7 +1,6 @@
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Exceptions;
 
 internal class LicenseResolver
 {
@@ -27,7 +26,7 @@ internal class LicenseResolver
         // null flows into Parse.
         ClientSettingsLicensingDto clientSettingsLicensing = globalClientSettings?.Licensing;
 
-        DeploymentFileHelper.xlb(clientSettingsLicensing);
+        DeploymentFileHelper.WriteLicensing(clientSettingsLicensing);
 
         LicenseKey licenseKey =
             LicenseKey.Parse(clientSettingsLicensing?.License);
@@ -45,7 +44,7 @@ internal class LicenseResolver
 
         // Only licensed keys reach this lookup, using the already trimmed primary and secondary
         // parts.
-        LicenseDetails licenseDetails = this._clientSettingsRepository.__n71394a12a41de5bfdcc1a7e6(
+        LicenseDetails licenseDetails = this._clientSettingsRepository.GetLicenseStatus(
             licenseKey.Primary, licenseKey.Secondary);
 
         if (licenseDetails is null)

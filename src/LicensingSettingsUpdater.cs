@@ -12,9 +12,9 @@ internal class LicensingSettingsUpdater(GlobalAppSettings appSettings, ClientSet
     public async Task UpdateLicensingAsync(LicenseKey request, CancellationToken cancellationToken = default)
     {
         // Only two-part keys are looked up; other kinds are written without any lookup.
-        if (request.Kind == LicenseKeyKind.TwoPart)
+        if (request.Kind == LicenseKind.Licensed)
         {
-            var details = clientSettingsRepository.FindLicenseDetails(request.Primary, request.Secondary);
+            var details = clientSettingsRepository.GetLicenseStatus(request.Primary, request.Secondary);
             if (details == null)
             {
                 // A two-part key with no matching license details stops here, before anything is

@@ -260,6 +260,14 @@ internal class SecureSettings
 		_RsaProvider = LicenseUtilities.CreateRsaProvider();
 	}
 
+	/// <summary>
+	/// Starts the settings from a seed, which becomes the location the key material derives from.
+	/// </summary>
+	public void Initialize(string seed)
+	{
+		Location = seed;
+	}
+
 	#endregion // creation and destruction
 
 	#region internal properties

@@ -41,6 +41,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
 
         builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterLicensing(appSettings);
         return factory;
     }
 
