@@ -42,6 +42,7 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
 
         builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterLicensing(appSettings);
         builder.RegisterUsers();
         return factory;
     }

@@ -1,5 +1,12 @@
 -- The server's SQLite schema, applied at every start; each statement leaves existing tables as they are.
 
+-- licensing: the stored documents the WebCat key fingerprint is read from
+CREATE TABLE IF NOT EXISTS Documents (
+    DocumentId INTEGER PRIMARY KEY,
+    DocumentType TEXT NOT NULL,
+    UpdatedUtcTime TEXT NOT NULL
+);
+
 -- users (#4): users, server roles, teams
 CREATE TABLE IF NOT EXISTS Users (
     UserId INTEGER PRIMARY KEY AUTOINCREMENT,
