@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Server.Users.Created;
 using Oblatix.ManicTime.Server.Users.UserQuery;
 using Oblatix.ManicTime.Server.Users.UserSession;
 using Oblatix.ManicTime.Shared.Logging;

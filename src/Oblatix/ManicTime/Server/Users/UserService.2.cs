@@ -2,19 +2,10 @@ using Oblatix.ManicTime.Server.Authentication.Directory;
 using Oblatix.ManicTime.Server.Configuration;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Team;
-using Oblatix.ManicTime.Server.PublicHolidays;
-using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Database;
-using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Logging;
 using Oblatix.ManicTime.Server.WorkTimeSettings;
-using Oblatix.ManicTime.Server.Workday.History.History;
-using Oblatix.ManicTime.Server.Workday.Limitations;
-using Oblatix.ManicTime.Server.Workday.Schedules;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
 using Oblatix.ManicTime.Shared.Results;
-using Oblatix.ManicTime.Shared.Results.Requests;
-using Oblatix.ManicTime.Shared.Results.Responses;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;
@@ -140,7 +131,7 @@ namespace Oblatix.ManicTime.Server.Users
             CancellationToken cancellationToken)
         {
             // Deactivate only changes the object; UpdateAsync is what persists the change.
-            serverUser.Deactivate();
+            serverUser = serverUser.Deactivate();
 
             return await UpdateAsync(serverUser, cancellationToken);
         }

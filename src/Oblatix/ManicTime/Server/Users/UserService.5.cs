@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DesktopServices;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 

@@ -1,30 +1,20 @@
 using System.Runtime.CompilerServices;
 using System.Transactions;
 using JetBrains.Annotations;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.LeaveTypes;
 using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Rights.Roles;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.ShortcutCategories;
-using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.ApplicationLog;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Database;
-using Oblatix.ManicTime.Shared.DatabaseInstaller.Migrations.AllMigrations;
 using Oblatix.ManicTime.Shared.Security;
-using Oblatix.ManicTime.Shared.Server;
-using Oblatix.ManicTime.Shared.Server.Service;
 using Oblatix.ManicTime.Shared.ExceptionHandling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Server.Setup.Pages.ConfigPages.Administrators;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Server.GalleryView;
 
 namespace Oblatix.ManicTime.Server.Users;
 

@@ -2,16 +2,11 @@ using System.DirectoryServices;
 using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using Oblatix.ManicTime.Server.AppSettings.Desktop;
-using Oblatix.ManicTime.Server.Server;
-using Oblatix.ManicTime.Server.Users.Hashing;
-using Oblatix.ManicTime.Server.Users.Security;
 using Oblatix.ManicTime.Server.Users.WindowsDomainUsers;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Server;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users;
@@ -33,7 +28,7 @@ public partial class UserService : IUserService
                     ? _windowsUserFinder.Find(username)
                     : null;
                 var activeUser = windowsUser is not null
-                    ? duplicateUsers.SingleOrDefault(a => a.Sid == windowsUser.SID) ?? duplicateUsers[0]
+                    ? duplicateUsers.SingleOrDefault(a => a.Sid == windowsUser.UserKey) ?? duplicateUsers[0]
                     : duplicateUsers[0];
                 var sid = 0;
                 foreach (var user in duplicateUsers.Where(a => a.UserKey != activeUser.UserKey))

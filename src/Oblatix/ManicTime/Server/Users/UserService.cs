@@ -1,37 +1,21 @@
 using Autofac;
 using Oblatix.ManicTime.Server.ActiveDirectory;
-using Oblatix.ManicTime.Server.FlexK8s.HeartBeats;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
-using Oblatix.ManicTime.Server.Projects;
-using Oblatix.ManicTime.Server.Projects.Filtering;
-using Oblatix.ManicTime.Server.Projects.Recorder;
-using Oblatix.ManicTime.Server.Projects.Tags;
-using Oblatix.ManicTime.Server.Projects.UserFilters;
-using Oblatix.ManicTime.Server.Reporting.OneTimeReports;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
-using Oblatix.ManicTime.Shared.Hierarchy;
-using Oblatix.ManicTime.Shared.JetBrains;
 using Oblatix.ManicTime.Shared.Multitenancy;
-using Oblatix.ManicTime.Shared.PluginPreferences;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
-using Oblatix.ManicTime.Shared.Projects;
-using Oblatix.ManicTime.Shared.Searching;
-using Oblatix.ManicTime.Shared.Settings;
-using Oblatix.ManicTime.Shared.Tags;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Visibility;
-using Oblatix.ManicTime.Shared.WorkingHours;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System.Data;
@@ -113,6 +97,10 @@ public partial class UserService : IUserService
         _timeProvider = timeProvider;
         // Resolved from the service provider rather than taken as a constructor parameter.
         _licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
+        _databaseExecutor = serviceProvider.GetRequiredService<Data.DatabaseExecutor>();
+        _activationConfigurationProvider = serviceProvider.GetRequiredService<Features.Licensing.ActivationConfigurationProvider>();
+        _userController = serviceProvider.GetRequiredService<UserQuery.UserController>();
+        _connectionModel = serviceProvider.GetRequiredService<Authentication.Directory.ActiveDirectoryConnectionModel>();
     }
 
     /// <summary>

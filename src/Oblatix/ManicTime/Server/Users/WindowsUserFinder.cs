@@ -79,4 +79,17 @@ public class WindowsUserFinder : IWindowsUserFinder {
       return null;
     }
   }
+
+  [SupportedOSPlatform("windows")]
+  public async Task<WindowsDomainUsers.WindowsUserFinding[]> FindManyAsync(IUserSource[] userSources, CancellationToken cancellationToken) {
+    var findings = new List<WindowsDomainUsers.WindowsUserFinding>();
+    foreach (var userSource in userSources) {
+      var windowsUser = userSource.Username == null ? null : Find(userSource.Username);
+      var details = windowsUser == null ? null : await windowsUser.GetUserDetailsAsync(TimeSpan.FromSeconds(30), cancellationToken);
+      var account = windowsUser?.Username.Split('\\');
+      findings.Add(new(userSource, details == null ? null : new WindowsDomainUsers.WindowsUserDetails(details.Name, details.Email, account[0], account[^1], windowsUser.UserKey)));
+    }
+
+    return findings.ToArray();
+  }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Oblatix.ManicTime.Shared.Logging;
 
 namespace Oblatix.ManicTime.Shared.Profiling;
@@ -13,7 +14,12 @@ public static class Profiler
 
     public static IDisposable NewTask(string name) => new ProfilerTask(name);
 
-    public static IDisposable Task(string name) => new ProfilerTask(name);
+    public static IDisposable Task([CallerMemberName] string name = "") => new ProfilerTask(name);
+
+    /// <summary>
+    /// Times the named task; the state is not part of the totals.
+    /// </summary>
+    public static IDisposable Task(string name, object state) => Task(name);
 
     private class ProfilerTask(string name) : IDisposable
     {

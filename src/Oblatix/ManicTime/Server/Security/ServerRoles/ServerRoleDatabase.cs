@@ -1,16 +1,9 @@
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.Rights.Roles;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Security.ServerRoles;
-
-public static class ServerRole
-{
-    /// <summary>
-    /// The administrator server role; its members may do every operation.
-    /// </summary>
-    public const int AdministratorRoleId = 1;
-}
 
 /// <summary>
 /// Server roles and their users in the ServerRoles and ServerRoleUsers tables.
