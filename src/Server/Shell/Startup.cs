@@ -3,6 +3,9 @@ using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.Web;
 
 namespace Server.Shell;
@@ -21,6 +24,11 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         }
 
         services.AddAutofacKeyRepository(container);
+
+        services.AddHttpContextAccessor();
+        services.Configure<RopcgOptions>(options => options.TokenPath = "/oauth/token");
+        services.AddAuthentication(ServerAuthenticationSchemes.OAuth)
+            .AddScheme<RopcgAuthenticationOptions, RopcgAuthenticationHandler>(ServerAuthenticationSchemes.OAuth, null);
     }
 
     public void Configure(IApplicationBuilder app)
@@ -31,6 +39,15 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         }
 
         app.UseRouting();
-        app.UseEndpoints(endpoints => endpoints.MapControllers());
+        app.UseAuthentication();
+        app.UseMiddleware<RopcgMiddleware>();
+        app.UseMiddleware<RopcgResponseMiddleware>();
+        app.UseAuthorization();
+        app.UseUiRequestsAuthentication();
+        app.UseEndpoints(endpoints =>
+        {
+            endpoints.MapUiRequests();
+            endpoints.MapControllers();
+        });
     }
 }
