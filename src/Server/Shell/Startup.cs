@@ -3,6 +3,7 @@ using Autofac;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Ui;
@@ -24,6 +25,8 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         }
 
         services.AddAutofacKeyRepository(container);
+        services.AddApplicationInsightsTelemetry();
+        services.AddOptions<AppInsightsSamplingSettings>().BindConfiguration("AppInsightsSampling");
 
         services.AddHttpContextAccessor();
         services.Configure<RopcgOptions>(options => options.TokenPath = "/oauth/token");
@@ -38,6 +41,7 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
             app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(FileServer.Root) });
         }
 
+        app.ConfigureAppInsights();
         app.UseRouting();
         app.UseAuthentication();
         app.UseMiddleware<RopcgMiddleware>();
