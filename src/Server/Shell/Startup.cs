@@ -43,8 +43,8 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
 
         app.ConfigureAppInsights();
         app.UseRouting();
-        app.UseAuthentication();
         app.UseMiddleware<RopcgMiddleware>();
+        app.UseAuthentication();
         app.UseMiddleware<RopcgResponseMiddleware>();
         app.UseAuthorization();
         app.UseUiRequestsAuthentication();

@@ -43,4 +43,15 @@ public static class DeploymentFileHelper
             File.WriteAllText(FilePath(snapshot), JsonConvert.SerializeObject(deployment, Formatting.Indented));
         }
     }
+
+    /// <summary>
+    /// The client password is kept encrypted: <paramref name="forDisplay"/> leaves it out, otherwise it is decrypted for use.
+    /// </summary>
+    public static void ProcessSetting(DeploymentFileDto deployment, bool forDisplay)
+    {
+        if (deployment?.Server?.Password is { } password)
+        {
+            deployment.Server.Password = forDisplay ? null : TripleDesCrypto.Decrypt(password);
+        }
+    }
 }
