@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.ExceptionHandling;
 
 namespace Server.Shell;
 
@@ -47,6 +48,17 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         app.UseAuthentication();
         app.UseMiddleware<RopcgResponseMiddleware>();
         app.UseAuthorization();
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (OperationNotAuthorizedException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            }
+        });
         app.UseUiRequestsAuthentication();
         app.UseEndpoints(endpoints =>
         {

@@ -3,6 +3,7 @@ using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Data;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -10,6 +11,7 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -44,6 +46,10 @@ public class AutofacConfiguratorFactory
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterLicensing(appSettings);
         builder.RegisterUsers();
+
+        // Sign-in
+        builder.RegisterType<UserCache>().SingleInstance();
+        builder.RegisterType<Uris>().As<IUris>();
         return factory;
     }
 
