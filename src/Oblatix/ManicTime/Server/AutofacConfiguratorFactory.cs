@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared;
@@ -10,6 +11,7 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -44,6 +46,10 @@ public class AutofacConfiguratorFactory
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterLicensing(appSettings);
         builder.RegisterUsers();
+        // Primary teams: updated after the storage starts and after each team save.
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
+        builder.Register(c => c.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterPrimaryTeams();
         return factory;
     }
 

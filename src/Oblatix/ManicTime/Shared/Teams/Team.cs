@@ -1,3 +1,4 @@
+using System.Reactive.Subjects;
 using Dapper;
 using Oblatix.ManicTime.Server.Data;
 
@@ -31,6 +32,10 @@ public record TeamUser(int TeamId, int UserId);
 /// </summary>
 public class TeamDatabase(Database database)
 {
+    private readonly Subject<TeamSaved> _saved = new();
+
+    public IObservable<TeamSaved> Saved => _saved;
+
     public async Task<Team[]> GetAllAsync(CancellationToken cancellationToken = default)
     {
         var teams = await database.QueryAsync<Team>("SELECT TeamId, Name FROM Teams ORDER BY TeamId", cancellationToken: cancellationToken).ConfigureAwait(false);
@@ -57,6 +62,8 @@ public class TeamDatabase(Database database)
         await connection.ExecuteAsync(new CommandDefinition("INSERT INTO TeamMembers (TeamId, UserId, EnvironmentId) VALUES (@TeamId, @UserId, @EnvironmentId)",
             team.Members.Select(x => new { TeamId = teamId, x.UserId, x.EnvironmentId }), transaction, cancellationToken: cancellationToken)).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return team with { TeamId = teamId };
+        var savedTeam = team with { TeamId = teamId };
+        _saved.OnNext(new TeamSaved(savedTeam));
+        return savedTeam;
     }
 }
