@@ -2,6 +2,7 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.Data;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.Web;
@@ -11,6 +12,7 @@ using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users.Caching;
 
 namespace Oblatix.ManicTime.Server;
@@ -46,6 +48,10 @@ public class AutofacConfiguratorFactory
         builder.RegisterModule<ManicTimeAuthenticationModule>();
         builder.RegisterLicensing(appSettings);
         builder.RegisterUsers();
+        // Primary teams: updated after the storage starts and after each team save.
+        builder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
+        builder.Register(c => c.Resolve<TeamDatabase>().Saved).As<IObservable<TeamSaved>>();
+        builder.RegisterPrimaryTeams();
 
         // Sign-in
         builder.RegisterType<UserCache>().SingleInstance();
