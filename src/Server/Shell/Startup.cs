@@ -4,7 +4,11 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Authentication;
+using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.ExceptionHandling;
 
 namespace Server.Shell;
 
@@ -24,6 +28,11 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         services.AddAutofacKeyRepository(container);
         services.AddApplicationInsightsTelemetry();
         services.AddOptions<AppInsightsSamplingSettings>().BindConfiguration("AppInsightsSampling");
+
+        services.AddHttpContextAccessor();
+        services.Configure<RopcgOptions>(options => options.TokenPath = "/oauth/token");
+        services.AddAuthentication(ServerAuthenticationSchemes.OAuth)
+            .AddScheme<RopcgAuthenticationOptions, RopcgAuthenticationHandler>(ServerAuthenticationSchemes.OAuth, null);
     }
 
     public void Configure(IApplicationBuilder app)
@@ -35,6 +44,26 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
 
         app.ConfigureAppInsights();
         app.UseRouting();
-        app.UseEndpoints(endpoints => endpoints.MapControllers());
+        app.UseMiddleware<RopcgMiddleware>();
+        app.UseAuthentication();
+        app.UseMiddleware<RopcgResponseMiddleware>();
+        app.UseAuthorization();
+        app.Use(async (context, next) =>
+        {
+            try
+            {
+                await next(context);
+            }
+            catch (OperationNotAuthorizedException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            }
+        });
+        app.UseUiRequestsAuthentication();
+        app.UseEndpoints(endpoints =>
+        {
+            endpoints.MapUiRequests();
+            endpoints.MapControllers();
+        });
     }
 }

@@ -1,5 +1,5 @@
 using Oblatix.ManicTime.Server.Data;
-using Oblatix.ManicTime.Shared.Results;
+using Oblatix.ManicTime.Shared;
 
 namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 {

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.WorkTimeSettings;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.Results;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;

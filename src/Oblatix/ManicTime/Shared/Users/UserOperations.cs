@@ -1,4 +1,3 @@
-using Oblatix.ManicTime.Shared.Results;
 using Oblatix.ManicTime.Shared.Teams;
 
 namespace Oblatix.ManicTime.Shared.Users;

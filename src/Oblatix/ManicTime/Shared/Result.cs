@@ -1,4 +1,4 @@
-namespace Oblatix.ManicTime.Shared.Results;
+namespace Oblatix.ManicTime.Shared;
 
 /// <summary>
 /// A value an operation gives back; HasValue is false when it found nothing.
