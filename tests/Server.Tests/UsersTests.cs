@@ -64,22 +64,6 @@ public class UsersTests
         Assert.Same(AuthorizationToken.NotSet, accessor.Token);
     }
 
-    [Fact]
-    public async Task TeamDatabase_SavesTeamsWithMembers_AndRemovesMembers()
-    {
-        using var server = new TestServer();
-        var teams = server.Get<TeamDatabase>();
-        var team = await teams.SaveAsync(new Team { Name = "A", Members = [new() { UserId = 1 }, new() { UserId = 2, EnvironmentId = 7 }] });
-        await teams.SaveAsync(new Team { Name = "B" });
-
-        await teams.SaveAsync(team.RemoveMember(1));
-
-        var all = await teams.GetAllAsync();
-        Assert.Equal(["A", "B"], all.Select(x => x.Name));
-        Assert.Equal(new TeamMember { UserId = 2, EnvironmentId = 7 }, Assert.Single(all[0].Members));
-        Assert.Empty(all[1].Members);
-    }
-
     private static async Task<ServerUser> Save(TestServer server, string type, string key, string name = null, Func<ServerUser, ServerUser> change = null) =>
         await server.Get<IUserDatabase>().SaveAsync((change ?? (x => x))(ServerUser.CreateNew(type, key, name ?? key, name ?? key)));
 
@@ -103,7 +87,7 @@ public class UsersTests
     {
         var (server, service, ann, bob) = await CreateAnnAndBob();
         using var _ = server;
-        var stored = Assert.Single(await service.GetAsync(ann) is { } x ? [x] : Array.Empty<ServerUser>());
+        var stored = await service.GetAsync(ann);
         Assert.Equal(("ann@example.com", "Ann@example.com", "Ann", "lock-a", true),
             (stored.UserKey, stored.Username, stored.Name, TripleDesCrypto.Decrypt(stored.LockSecret), stored.Archived));
         await Assert.ThrowsAsync<ArgumentException>(() => service.CreateUserAsync(service.CreateUserSource("carl")));

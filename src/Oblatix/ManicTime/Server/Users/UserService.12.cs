@@ -39,7 +39,7 @@ public partial class UserService
     {
         if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
         {
-            _logger.LogWarning("The licence has no free user seat: new users are not counted as active until one is free.");
+            _logger.LogWarning("The licence has no free user seat for new users.");
         }
     }
 }

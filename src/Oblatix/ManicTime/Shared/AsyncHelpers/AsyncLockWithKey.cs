@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
 /// <summary>
@@ -5,54 +7,16 @@ namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 /// </summary>
 public class AsyncLockWithKey(bool ignoreCase)
 {
-    private readonly Dictionary<string, (SemaphoreSlim Semaphore, int Users)> _locks =
-        new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new(ignoreCase ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal);
 
     public async Task<IDisposable> LockAsync(string key, CancellationToken cancellationToken = default)
     {
-        SemaphoreSlim semaphore;
-        lock (_locks)
-        {
-            var entry = _locks.GetValueOrDefault(key, (Semaphore: new SemaphoreSlim(1, 1), Users: 0));
-            _locks[key] = (entry.Semaphore, entry.Users + 1);
-            semaphore = entry.Semaphore;
-        }
-
-        try
-        {
-            await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch
-        {
-            Release(key, false);
-            throw;
-        }
-
-        return new Releaser(() => Release(key, true));
+        var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+        await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+        return new Releaser(semaphore);
     }
 
-    private void Release(string key, bool entered)
-    {
-        lock (_locks)
-        {
-            var entry = _locks[key];
-            if (entered)
-            {
-                entry.Semaphore.Release();
-            }
-
-            if (entry.Users == 1)
-            {
-                _locks.Remove(key);
-            }
-            else
-            {
-                _locks[key] = (entry.Semaphore, entry.Users - 1);
-            }
-        }
-    }
-
-    private sealed class Releaser(Action release) : IDisposable
+    private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
     {
         private int _released;
 
@@ -60,7 +24,7 @@ public class AsyncLockWithKey(bool ignoreCase)
         {
             if (Interlocked.Exchange(ref _released, 1) == 0)
             {
-                release();
+                semaphore.Release();
             }
         }
     }
