@@ -4,14 +4,14 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.Data;
-using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
 
 /// <summary>
 /// Sign-in, authorisation and the settings endpoints of the started server, with the password users
-/// admin (in the administrator role), user (in no role) and locked.
+/// admin (in the administrator role), user (in no role) and locked, created and unlocked by UserService.
 /// </summary>
 public sealed class SignInTests : IDisposable
 {
@@ -22,13 +22,17 @@ public sealed class SignInTests : IDisposable
     public SignInTests()
     {
         _url = _server.Start();
-        var users = _server.Get<IUserDatabase>();
-        var hasher = _server.Get<PasswordHasher>();
+        var service = _server.Get<UserService>();
         foreach (var name in new[] { "admin", "user", "locked" })
         {
-            var user = users.SaveAsync(ServerUser.CreateNew("ManicTime", name, name, name, password: hasher.HashPassword("pw"),
-                token: TripleDesCrypto.Encrypt(name + "-token"), lockSecret: name == "locked" ? "x" : null)).Result;
-            if (name == "admin")
+            var source = (ManicTimeUser)service.CreateUserSource(name, name, "pw", name + "-token", "cookie", "lock");
+            service.CreateUserAsync(source).Wait();
+            var user = service.UnlockUserAsync(source, default).Result;
+            if (name == "locked")
+            {
+                service.LockUserAsync(source with { LockSecret = "again" }, default).Wait();
+            }
+            else if (name == "admin")
             {
                 _server.Get<Database>().ExecuteAsync("INSERT INTO ServerRoleUsers (ServerRoleId, UserId) VALUES (1, @UserId)", user).Wait();
             }
