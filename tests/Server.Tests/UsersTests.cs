@@ -353,6 +353,18 @@ public class UsersTests
     }
 
     [Fact]
+    public async Task RenameDuplicateUsernamesAsync_GivesEachMemberOfADuplicateAccountNameItsOwnNumber()
+    {
+        using var server = new TestServer();
+        var users = await Task.WhenAll(new[] { "Joe", "joe " }.Select((account, i) =>
+            Save(server, "Windows", "S-" + i, "DOM\\joe" + i, x => x with { Domain = "DOM", AccountName = account })));
+
+        await server.Get<UserService>().RenameDuplicateUsernamesAsync(default);
+
+        Assert.Equal(["joe-2", "joe-3"], await Task.WhenAll(users.Select(async x => (await Read(server, x.UserId)).AccountName)));
+    }
+
+    [Fact]
     public async Task AllowedOperations_DependOnCurrentUser_ArchivingAndUserType()
     {
         using var server = new TestServer();

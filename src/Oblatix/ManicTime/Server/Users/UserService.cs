@@ -229,6 +229,8 @@ public partial class UserService : IUserService
                     user.Sid,
                     cancellationToken);
                 await _userDatabase.UpdateUserNameAsync(user.Id, user.Username ?? newName, cancellationToken);
+                // The number is taken now, so the next member of the group gets the next one.
+                users.Add(user with { AccountName = $"{name}{number}" });
             }
         });
     }
