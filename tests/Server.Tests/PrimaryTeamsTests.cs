@@ -7,9 +7,11 @@ namespace Server.Tests;
 public class PrimaryTeamsTests
 {
     [Fact]
-    public async Task StartupService_UpdatesPrimaryTeams_AfterTeamSaves()
+    public async Task StartupService_UpdatesPrimaryTeams_AfterStart_AndAfterTeamSaves()
     {
         using var server = new TestServer();
+        // Without the observer, the teams saved below leave only the startup service's run, 10 s after start.
+        server.Get<PrimaryTeamSavedObserver>().Stop();
         var users = server.Get<IUserDatabase>();
         var teams = server.Get<TeamDatabase>();
         var ann = await users.SaveAsync(ServerUser.CreateNew("ManicTime", "ann", "ann", "Ann"));
@@ -24,6 +26,7 @@ public class PrimaryTeamsTests
         await users.SaveAsync(cid.SetPrimaryTeamId(two.TeamId));
 
         await WaitForPrimaryTeamsAsync(users, one.TeamId, two.TeamId, null);
+        server.Get<PrimaryTeamSavedObserver>().Start();
         await teams.SaveAsync(two.RemoveMember(bob.UserId));
         await WaitForPrimaryTeamsAsync(users, one.TeamId, one.TeamId, null);
     }
@@ -60,7 +63,7 @@ public class PrimaryTeamsTests
 
     private static async Task WaitForPrimaryTeamsAsync(IUserDatabase users, params int?[] primaryTeamIds)
     {
-        for (var i = 0; i < 50 && !(await users.GetAllUsersAsync()).Select(x => x.PrimaryTeamId).SequenceEqual(primaryTeamIds); i++)
+        for (var i = 0; i < 150 && !(await users.GetAllUsersAsync()).Select(x => x.PrimaryTeamId).SequenceEqual(primaryTeamIds); i++)
         {
             await Task.Delay(100);
         }
