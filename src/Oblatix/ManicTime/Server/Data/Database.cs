@@ -14,7 +14,7 @@ public class Database(GlobalAppSettings appSettings)
 
     public SqliteConnection Open()
     {
-        var connection = new SqliteConnection("Data Source=" + FilePath + ";Foreign Keys=True");
+        var connection = new SqliteConnection("Data Source=" + FilePath);
         connection.Open();
         return connection;
     }
@@ -37,8 +37,6 @@ public class Database(GlobalAppSettings appSettings)
 /// </summary>
 public class DatabaseExecutor(Database database)
 {
-    public Database Database => database;
-
     public Task<int> Query(Func<QueryBuilder, QueryBuilder> build, CancellationToken cancellationToken)
     {
         var query = build(new QueryBuilder());

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reactive.Disposables;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -82,7 +83,7 @@ public class GlobalAppSettings
             _subscribers.Add(onChanged);
         }
 
-        return new Subscription(() =>
+        return Disposable.Create(() =>
         {
             lock (_subscribers)
             {
@@ -189,11 +190,6 @@ public class GlobalAppSettings
                 Owner._updateLock.Release();
             }
         }
-    }
-
-    private class Subscription(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
     }
 }
 

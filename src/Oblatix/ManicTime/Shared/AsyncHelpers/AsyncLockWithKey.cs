@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reactive.Disposables;
 
 namespace Oblatix.ManicTime.Shared.AsyncHelpers;
 
@@ -13,20 +14,7 @@ public class AsyncLockWithKey(bool ignoreCase)
     {
         var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
         await semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-        return new Releaser(semaphore);
-    }
-
-    private sealed class Releaser(SemaphoreSlim semaphore) : IDisposable
-    {
-        private int _released;
-
-        public void Dispose()
-        {
-            if (Interlocked.Exchange(ref _released, 1) == 0)
-            {
-                semaphore.Release();
-            }
-        }
+        return Disposable.Create(() => semaphore.Release());
     }
 }
 

@@ -6,7 +6,7 @@ using Oblatix.ManicTime.Shared.Users;
 namespace Oblatix.ManicTime.Server.Security.ServerRoles;
 
 /// <summary>
-/// Server roles and their users in the ServerRoles and ServerRoleUsers tables.
+/// The users of each server role, in the ServerRoleUsers table.
 /// </summary>
 public class ServerRoleDatabase(Database database)
 {

@@ -1,3 +1,4 @@
+using System.Reactive.Disposables;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Users;
@@ -20,11 +21,6 @@ public class UserContextAccessor : IUserContextScopeFactory, IUserAccessor, IAut
     {
         var previous = Current.Value;
         Current.Value = userContext;
-        return new Scope(() => Current.Value = previous);
-    }
-
-    private class Scope(Action dispose) : IDisposable
-    {
-        public void Dispose() => dispose();
+        return Disposable.Create(() => Current.Value = previous);
     }
 }

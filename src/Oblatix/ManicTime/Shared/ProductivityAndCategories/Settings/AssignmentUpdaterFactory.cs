@@ -12,37 +12,20 @@ public record Assignment
 }
 
 /// <summary>
-/// Creates updaters of the category assignments, one at a time.
+/// Creates updaters of the category assignments.
 /// </summary>
 public class AssignmentUpdaterFactory(Database database)
 {
-    private readonly SemaphoreSlim _updateLock = new(1, 1);
-
-    public async Task<AssignmentUpdater> CreateAsync(CancellationToken cancellationToken = default)
-    {
-        await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            return new AssignmentUpdater(database,
-                await database.QueryAsync<Assignment>("SELECT * FROM Assignments", cancellationToken: cancellationToken).ConfigureAwait(false),
-                () => _updateLock.Release());
-        }
-        catch
-        {
-            _updateLock.Release();
-            throw;
-        }
-    }
+    public async Task<AssignmentUpdater> CreateAsync(CancellationToken cancellationToken = default) =>
+        new(database, await database.QueryAsync<Assignment>("SELECT * FROM Assignments", cancellationToken: cancellationToken).ConfigureAwait(false));
 }
 
 /// <summary>
-/// Changes a copy of the assignments; CommitAsync stores the changes and Dispose lets the next
-/// updater in.
+/// Changes a copy of the assignments; CommitAsync deletes from the table those it removed.
 /// </summary>
-public sealed class AssignmentUpdater(Database database, Assignment[] assignments, Action release) : IDisposable
+public sealed class AssignmentUpdater(Database database, Assignment[] assignments) : IDisposable
 {
     private readonly List<Assignment> _assignments = [.. assignments];
-    private bool _disposed;
 
     public void DeleteAll() => _assignments.Clear();
 
@@ -54,10 +37,5 @@ public sealed class AssignmentUpdater(Database database, Assignment[] assignment
 
     public void Dispose()
     {
-        if (!_disposed)
-        {
-            _disposed = true;
-            release();
-        }
     }
 }
