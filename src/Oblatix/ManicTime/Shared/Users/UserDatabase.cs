@@ -132,7 +132,6 @@ public class UserDatabase(Database database) : IUserDatabase
     public async Task<string> InsertOrUpdateSetDomainEmailAsync(string email, ServerUsername username, Guid? activeDirectoryObjectGuid = null,
         bool? restrictedWebRole = null, CancellationToken cancellationToken = default)
     {
-        var at = email?.LastIndexOf('@') ?? -1;
         await ExecuteAsync("""
             INSERT INTO Users (UserType, UserKey, Username, Name, Email, Domain, RestrictedWebRole)
             VALUES (@UserType, @UserKey, @Username, @Username, @Email, @Domain, @RestrictedWebRole)
@@ -142,7 +141,7 @@ public class UserDatabase(Database database) : IUserDatabase
             new
             {
                 username.UserType, UserKey = activeDirectoryObjectGuid?.ToString() ?? username.UserKey, Username = username.Name, Email = email,
-                Domain = at < 0 ? null : email[(at + 1)..], RestrictedWebRole = restrictedWebRole
+                Domain = FullEmail.DomainOf(email), RestrictedWebRole = restrictedWebRole
             }, cancellationToken).ConfigureAwait(false);
         return username.Name;
     }

@@ -17,7 +17,13 @@ public interface IUserSource
 
 public record UserDetails(string Name, string Email);
 
-public record struct FullEmail(string Email, string Domain);
+public record struct FullEmail(string Email, string Domain)
+{
+    /// <summary>
+    /// The part after the email's last '@'; null without one.
+    /// </summary>
+    public static string DomainOf(string email) => email?.LastIndexOf('@') is >= 0 and var at ? email[(at + 1)..] : null;
+}
 
 /// <summary>
 /// A user with a username and password kept by this server; its key is the lower-cased username.
@@ -92,7 +98,6 @@ public static class UserSourceExtensions
             ManicTimeAdaptiveApiUserSource adaptiveApi => adaptiveApi.Email,
             _ => userSource.Username
         };
-        var at = email?.LastIndexOf('@') ?? -1;
-        return new FullEmail(email, userSource is AzureAdUserSource { Domain: { } domain } ? domain : at < 0 ? null : email[(at + 1)..]);
+        return new FullEmail(email, userSource is AzureAdUserSource { Domain: { } domain } ? domain : FullEmail.DomainOf(email));
     }
 }
