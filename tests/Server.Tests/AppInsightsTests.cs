@@ -1,7 +1,11 @@
+using System.Reflection;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
+using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.AppInsights;
+using Oblatix.ManicTime.Server.Web;
+using Server.Shell;
 
 namespace Server.Tests;
 
@@ -13,22 +17,58 @@ public class AppInsightsTests
     [InlineData(null, false)]
     public void StartedServer_LogsSamplingSettings_OnlyForAPercentageInRange(string? percentage, bool logged)
     {
-        using var server = new TestServer();
-        Environment.SetEnvironmentVariable("AppInsightsSampling__Percentage", percentage);
-        Environment.SetEnvironmentVariable("AppInsightsSampling__ExcludedTypes__0", "Request");
-        try
-        {
-            server.Start();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("AppInsightsSampling__Percentage", null);
-            Environment.SetEnvironmentVariable("AppInsightsSampling__ExcludedTypes__0", null);
-        }
+        using var server = StartWithSampling(("Percentage", percentage), ("ExcludedTypes__0", "Request"));
 
         var log = string.Concat(Directory.GetFiles(Path.Combine(server.DataDir, "Logs")).Select(File.ReadAllText));
         Assert.Equal(logged, log.Contains("Sampling enabled: {\"Percentage\":50.0,\"ExcludedTypes\":[\"Request\"]"));
         Assert.Equal(logged, log.Contains("Sampling enabled:"));
+    }
+
+    [Fact]
+    public void StartedServer_SamplesAwayOnlyPlainTraces_KeepingExcludedTypesAndSevereTraces()
+    {
+        using var server = StartWithSampling(("Percentage", "0"), ("ExcludedTypes__0", "Request"), ("ExcludedTypes__1", "Exception"),
+            ("ExcludedMinSeverityLevel", "Warning"));
+        var webHost = (IWebHost)typeof(WebHostController).GetField("_webHost", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(server.Controller)!;
+        var configuration = webHost.Services.GetRequiredService<TelemetryConfiguration>();
+        var sent = new List<ITelemetry>();
+        configuration.TelemetryChannel = new Channel(sent);
+        var chain = configuration.TelemetryProcessors[0];
+
+        for (var i = 0; i < 20; i++)
+        {
+            chain.Process(new RequestTelemetry());
+            chain.Process(new ExceptionTelemetry(new InvalidOperationException()));
+            chain.Process(new TraceTelemetry("warning", SeverityLevel.Warning));
+            chain.Process(new TraceTelemetry("information", SeverityLevel.Information));
+        }
+
+        Assert.Equal(20, sent.OfType<RequestTelemetry>().Count());
+        Assert.Equal(20, sent.OfType<ExceptionTelemetry>().Count());
+        Assert.Equal(["warning"], sent.OfType<TraceTelemetry>().Select(trace => trace.Message).Distinct());
+        Assert.Equal(20, sent.OfType<TraceTelemetry>().Count());
+    }
+
+    private static TestServer StartWithSampling(params (string Name, string? Value)[] settings)
+    {
+        var server = new TestServer();
+        foreach (var (name, value) in settings)
+        {
+            Environment.SetEnvironmentVariable("AppInsightsSampling__" + name, value);
+        }
+
+        try
+        {
+            server.Start();
+            return server;
+        }
+        finally
+        {
+            foreach (var (name, _) in settings)
+            {
+                Environment.SetEnvironmentVariable("AppInsightsSampling__" + name, null);
+            }
+        }
     }
 
     [Theory]
@@ -52,6 +92,15 @@ public class AppInsightsTests
 
         Assert.Equal(percentage, ((ISupportSampling)trace).SamplingPercentage);
         Assert.Same(trace, Assert.Single(passed));
+    }
+
+    private class Channel(List<ITelemetry> items) : ITelemetryChannel
+    {
+        public bool? DeveloperMode { get; set; }
+        public string EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => items.Add(item);
+        public void Flush() { }
+        public void Dispose() { }
     }
 
     private class Sink(List<ITelemetry> items) : ITelemetryProcessor

@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using Microsoft.ApplicationInsights.AspNetCore.Extensions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
@@ -26,7 +27,7 @@ public class Startup(IContainer container, Assembly[] additionalControllerAssemb
         }
 
         services.AddAutofacKeyRepository(container);
-        services.AddApplicationInsightsTelemetry();
+        services.AddApplicationInsightsTelemetry(new ApplicationInsightsServiceOptions { EnableAdaptiveSampling = false });
         services.AddOptions<AppInsightsSamplingSettings>().BindConfiguration("AppInsightsSampling");
 
         services.AddHttpContextAccessor();

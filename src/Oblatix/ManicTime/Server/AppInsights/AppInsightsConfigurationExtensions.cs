@@ -36,9 +36,9 @@ namespace Oblatix.ManicTime.Server.AppInsights
                     );
                 }
 
-                // The sampler takes excluded telemetry types as one comma-separated string, e.g.
-                // ["Request","Exception"] becomes "Request,Exception".
-                var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+                // The sampler takes excluded telemetry types as one semicolon-separated string, e.g.
+                // ["Request","Exception"] becomes "Request;Exception".
+                var excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
 
                 telemetryProcessorBuilder
                     .UseSampling(settings.Percentage!.Value, excludedTypes: excludedTypes)
