@@ -189,6 +189,29 @@ public class UsersTests
     }
 
     [Fact]
+    public async Task ChangeUserEmail_WithCapitals_StillSignsIn_AndIsFound()
+    {
+        using var server = new TestServer();
+        var url = server.Start();
+        var service = server.Get<UserService>();
+        var source = (ManicTimeUser)service.CreateUserSource("nora", "Nora", "pw", "token", "cookie", "lock");
+        await service.CreateUserAsync(source);
+        var nora = await service.UnlockUserAsync(source, default);
+
+        await service.ChangeUserEmailAsync(nora.UserId, "Nora.Q@Example.com");
+
+        using var http = new HttpClient();
+        foreach (var username in new[] { "nora.q@example.com", "Nora.Q@Example.com" })
+        {
+            var response = await http.PostAsync(url + "/oauth/token",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = username, ["password"] = "pw" }));
+            Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+        }
+
+        Assert.Equal(nora.UserId, (await service.GetAsync(new ManicTimeUser("Nora.Q@Example.com"))).UserId);
+    }
+
+    [Fact]
     public async Task SetMailError_OnlyOnLockedPasswordUsers()
     {
         var (server, service, ann, bob) = await CreateAnnAndBob();
@@ -249,6 +272,23 @@ public class UsersTests
 
         await Save(server, "Windows", "S-1", "DOM\\fay", x => x with { Email = "fay@example.com" });
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetOrCreateUserAsync(new ManicTimeUser("fay@example.com"), default));
+    }
+
+    [Fact]
+    public async Task GetOrCreateUser_WithAPasswordUsersName_ReturnsTheUserOfItsOwnSource()
+    {
+        using var server = new TestServer();
+        var service = server.Get<UserService>();
+        var tom = await Save(server, "ManicTime", "tom@example.com");
+
+        foreach (var source in new IUserSource[] { new LocalUserSource("tom@example.com"), new AzureAdUserSource(Guid.NewGuid(), "tom@example.com", "example.com", "Tom") })
+        {
+            var first = (await service.GetOrCreateUserAsync(source, default)).User;
+            var again = (await service.GetOrCreateUserAsync(source, default)).User;
+            Assert.Equal((source.UserType, source.UserKey, first.UserId), (again.UserType, again.UserKey, again.UserId));
+        }
+
+        Assert.Equal(tom, await Read(server, tom.UserId));
     }
 
     [Fact]

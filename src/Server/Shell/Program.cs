@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Host.WindowsService;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Runtime;
@@ -17,6 +18,12 @@ public static class Program
     public static void Main(string[] args)
     {
         var startupArguments = ServerStartupArguments.Parse(args);
+        if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+        {
+            // A service's relative data folder is taken from the program's folder, before the settings take its full path.
+            WindowsServiceHelper.Initialize(null);
+        }
+
         var appSettings = new GlobalAppSettings(startupArguments.DataDir);
         var fileLoggerWriter = new FileLoggerWriter(appSettings.GetSnapshot().LogsDir());
         var appTime = Stopwatch.StartNew();

@@ -9,6 +9,10 @@ using Oblatix.ManicTime.Shared.Windows;
 namespace Oblatix.ManicTime.Server.Users;
 
 public class WindowsUserFinder : IWindowsUserFinder {
+  private readonly IUserDatabase _userDatabase;
+
+  public WindowsUserFinder(IUserDatabase userDatabase) => _userDatabase = userDatabase;
+
   [SupportedOSPlatform("windows")]
   public WindowsUser Find(string username) {
     // A bare name gets the machine's NetBIOS domain and a backslash prefixed. Names with a
@@ -82,12 +86,17 @@ public class WindowsUserFinder : IWindowsUserFinder {
 
   [SupportedOSPlatform("windows")]
   public async Task<WindowsDomainUsers.WindowsUserFinding[]> FindManyAsync(IUserSource[] userSources, CancellationToken cancellationToken) {
+    var users = await _userDatabase.GetAllUsersAsync(cancellationToken);
     var findings = new List<WindowsDomainUsers.WindowsUserFinding>();
     foreach (var userSource in userSources) {
-      var windowsUser = userSource.Username == null ? null : Find(userSource.Username);
+      // Each finding carries the stored user it belongs to: the one with the source's id, else the one
+      // with the source's name as its account name. That user is looked up by account name, else username.
+      var user = users.FirstOrDefault(x => userSource.UserId != null ? x.Id == userSource.UserId : x.AccountName == userSource.Username);
+      var name = user?.AccountName ?? user?.Username;
+      var windowsUser = name == null ? null : Find(name);
       var details = windowsUser == null ? null : await windowsUser.GetUserDetailsAsync(TimeSpan.FromSeconds(30), cancellationToken);
       var account = windowsUser?.Username.Split('\\');
-      findings.Add(new(userSource, details == null ? null : new WindowsDomainUsers.WindowsUserDetails(details.Name, details.Email, account[0], account[^1], windowsUser.UserKey)));
+      findings.Add(new(new ServerUserSource(user?.Id), details == null ? null : new WindowsDomainUsers.WindowsUserDetails(details.Name, details.Email, account[0], account[^1], windowsUser.UserKey)));
     }
 
     return findings.ToArray();

@@ -57,7 +57,8 @@ public interface IUserDatabase
 
     /// <summary>
     /// Stores the user of the username's type and key under that username with this email and the
-    /// email's domain; returns the username.
+    /// email's domain; where another user holds the username, under the first free username-number
+    /// from 2 up. Returns the username stored.
     /// </summary>
     Task<string> InsertOrUpdateSetDomainEmailAsync(string email, ServerUsername username, Guid? activeDirectoryObjectGuid = null,
         bool? restrictedWebRole = null, CancellationToken cancellationToken = default);
@@ -132,6 +133,16 @@ public class UserDatabase(Database database) : IUserDatabase
     public async Task<string> InsertOrUpdateSetDomainEmailAsync(string email, ServerUsername username, Guid? activeDirectoryObjectGuid = null,
         bool? restrictedWebRole = null, CancellationToken cancellationToken = default)
     {
+        var userKey = activeDirectoryObjectGuid?.ToString() ?? username.UserKey;
+        var name = username.Name;
+        for (var number = 2;
+             (await QueryAsync("SELECT * FROM Users WHERE Username = @name AND NOT (UserType = @UserType AND UserKey = @userKey)",
+                 new { name, username.UserType, userKey }, cancellationToken).ConfigureAwait(false)).Length > 0;
+             number++)
+        {
+            name = username.Name + "-" + number;
+        }
+
         await ExecuteAsync("""
             INSERT INTO Users (UserType, UserKey, Username, Name, Email, Domain, RestrictedWebRole)
             VALUES (@UserType, @UserKey, @Username, @Username, @Email, @Domain, @RestrictedWebRole)
@@ -140,10 +151,9 @@ public class UserDatabase(Database database) : IUserDatabase
             """,
             new
             {
-                username.UserType, UserKey = activeDirectoryObjectGuid?.ToString() ?? username.UserKey, Username = username.Name, Email = email,
-                Domain = FullEmail.DomainOf(email), RestrictedWebRole = restrictedWebRole
+                username.UserType, UserKey = userKey, Username = name, Email = email, Domain = FullEmail.DomainOf(email), RestrictedWebRole = restrictedWebRole
             }, cancellationToken).ConfigureAwait(false);
-        return username.Name;
+        return name;
     }
 
     public Task UpdateUserDetailsAsync(int? userId, string fullName, string email, string domain, string accountName, DateTime? updatedFromAd, string sid,
