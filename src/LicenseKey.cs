@@ -19,14 +19,14 @@ internal record LicenseKey(LicenseKind Kind, string Primary, string Secondary)
     {
         if (this.Kind == LicenseKind.FreeTrial)
         {
-            return StringTable.Get(35250);
+            return StringTable.xss(35250);
         }
 
         if (this.Kind == LicenseKind.Licensed
             && !string.IsNullOrEmpty(this.Primary)
             && !string.IsNullOrEmpty(this.Secondary))
         {
-            return this.Primary + StringTable.Get(35148) + this.Secondary;
+            return this.Primary + StringTable.xss(35148) + this.Secondary;
         }
 
         // A licensed key missing either part formats as an empty string.
@@ -45,12 +45,12 @@ internal record LicenseKey(LicenseKind Kind, string Primary, string Secondary)
             return null;
         }
 
-        if (license == StringTable.Get(35146))
+        if (license == StringTable.xss(35146))
         {
             return new(LicenseKind.FreeTrial, null, null);
         }
 
-        string[] parts = license.Split(StringTable.Get(35140), StringSplitOptions.None);
+        string[] parts = license.Split(StringTable.xss(35140), StringSplitOptions.None);
 
         // Extra separators are ignored beyond the second part; input with no separator leaves only
         // one part, so reading the second throws.

@@ -4,6 +4,8 @@
 internal static class StringTable
 {
     public static string Get(int id) => throw new NotSupportedException($"StringTable is a stand-in: entry {id} is not in this source.");
+
+    public static string xss(int id) => Get(id);
 }
 
 /// <summary>
@@ -12,6 +14,8 @@ internal static class StringTable
 internal static class ConstantTable
 {
     public static int Get(int id) => throw new NotSupportedException($"ConstantTable is a stand-in: entry {id} is not in this source.");
+
+    public static int xsy(int id) => Get(id);
 }
 
 internal record CharBytePair<TChar, TValue>(TChar Char, TValue Value);

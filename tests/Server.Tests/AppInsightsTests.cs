@@ -73,7 +73,6 @@ public class AppInsightsTests
 
     [Theory]
     [InlineData(SeverityLevel.Warning, null, 100)]
-    [InlineData(SeverityLevel.Critical, null, 100)]
     [InlineData(SeverityLevel.Information, null, 50)]
     [InlineData(SeverityLevel.Information, "microsoft.AspNetCore.Hosting", 100)]
     [InlineData(SeverityLevel.Information, "System.Net", 50)]

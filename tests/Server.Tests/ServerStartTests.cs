@@ -15,7 +15,7 @@ public class ServerStartTests
         var url = server.Start();
 
         Assert.Equal(server.Arguments.Url, url);
-        Assert.True(File.Exists(Path.Combine(server.DataDir, "ManicTimeServer.db")));
+        Assert.True(File.Exists(Path.Combine(server.DataDir, "Server.db")));
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(server.DataDir, "Logs")));
         using var http = new HttpClient();
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await http.GetAsync(url + "/")).StatusCode);

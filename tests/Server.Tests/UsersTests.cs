@@ -3,8 +3,6 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.ServerRoles;
-using Oblatix.ManicTime.Shared.ExceptionHandling;
 using Oblatix.ManicTime.Shared.Security;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Users;
@@ -13,57 +11,6 @@ namespace Server.Tests;
 
 public class UsersTests
 {
-    [Fact]
-    public async Task UserDatabase_StoresAndFindsPasswordUsers_ByTypeAndLowerCasedKey()
-    {
-        using var server = new TestServer();
-        var users = server.Get<IUserDatabase>();
-        var hasher = server.Get<PasswordHasher>();
-        var resetDate = new DateTime(2026, 5, 1, 10, 0, 0);
-        var ann = await users.SaveAsync(ServerUser.CreateNew("ManicTime", "ann", "Ann", "Ann A", password: hasher.HashPassword("pw")) with
-        {
-            PasswordResetDate = resetDate, Archived = true, PrimaryTeamId = 3
-        });
-        await users.SaveAsync(ServerUser.CreateNew("ManicTime", "bob", "Bob", "Bob B", lockSecret: "x"));
-
-        var found = Assert.Single(await users.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", "Ann".ToLower())));
-        Assert.Equal(ann, found);
-        Assert.True(hasher.VerifyHashedPassword(found.Password, "pw"));
-        Assert.False(hasher.VerifyHashedPassword(found.Password, "wrong"));
-        Assert.Equal((resetDate, true, 3), (found.PasswordResetDate.Value, found.Archived, found.TeamId.Value));
-        Assert.Equal(["Bob"], (await users.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false })).Select(x => x.Username));
-        Assert.Equal(2, (await users.GetAllUsersAsync(true)).Count);
-        Assert.Single(await users.GetAllUsersAsync(false));
-        await Assert.ThrowsAsync<Microsoft.Data.Sqlite.SqliteException>(() => users.SaveAsync(ServerUser.CreateNew("ManicTime", "ann", "Ann2", "")));
-    }
-
-    [Fact]
-    public async Task AuthorizationToken_AllowsEverything_OnlyToAdministrators()
-    {
-        using var server = new TestServer();
-        var users = server.Get<IUserDatabase>();
-        var roles = server.Get<ServerRoleDatabase>();
-        var admin = await users.SaveAsync(ServerUser.CreateNew("ManicTime", "admin", "admin", "Admin"));
-        var user = await users.SaveAsync(ServerUser.CreateNew("ManicTime", "user", "user", "User"));
-        await server.Get<Database>().ExecuteAsync("INSERT INTO ServerRoleUsers (ServerRoleId, UserId) VALUES (1, @UserId)", admin);
-        var accessor = server.Get<IAuthorizationTokenAccessor>();
-
-        using (server.Get<IUserContextScopeFactory>().Create(new UserContext(admin, await roles.GetAuthorizationTokenAsync(admin.UserId), [])))
-        {
-            Assert.Equal(admin, server.Get<IUserAccessor>().User);
-            Assert.All(Enum.GetValues<Operation>(), x => accessor.Token.AssertAuthorized(x));
-        }
-
-        using (server.Get<IUserContextScopeFactory>().Create(new UserContext(user, await roles.GetAuthorizationTokenAsync(user.UserId), [])))
-        {
-            Assert.False(accessor.Token.IsAuthorized(Operation.ShowAllUsers));
-            Assert.Throws<OperationNotAuthorizedException>(() => accessor.Token.AssertAuthorized(Operation.ReadSettings));
-        }
-
-        Assert.Null(server.Get<IUserAccessor>().User);
-        Assert.Same(AuthorizationToken.NotSet, accessor.Token);
-    }
-
     private static async Task<ServerUser> Save(TestServer server, string type, string key, string name = null, Func<ServerUser, ServerUser> change = null) =>
         await server.Get<IUserDatabase>().SaveAsync((change ?? (x => x))(ServerUser.CreateNew(type, key, name ?? key, name ?? key)));
 

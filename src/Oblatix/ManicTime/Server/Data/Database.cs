@@ -10,7 +10,7 @@ namespace Oblatix.ManicTime.Server.Data;
 /// </summary>
 public class Database(GlobalAppSettings appSettings)
 {
-    public string FilePath => Path.Combine(appSettings.GetSnapshot().DataDir(), "ManicTimeServer.db");
+    public string FilePath => Path.Combine(appSettings.GetSnapshot().DataDir(), "Server.db");
 
     public SqliteConnection Open()
     {

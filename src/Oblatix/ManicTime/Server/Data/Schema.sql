@@ -7,7 +7,7 @@ CREATE TABLE IF NOT EXISTS Documents (
     UpdatedUtcTime TEXT NOT NULL
 );
 
--- users (#4): users, server role members, teams
+-- users: the users, the members of the server roles, the teams and their members
 CREATE TABLE IF NOT EXISTS Users (
     UserId INTEGER PRIMARY KEY AUTOINCREMENT,
     UserType TEXT NOT NULL,
@@ -43,7 +43,7 @@ CREATE TABLE IF NOT EXISTS TeamMembers (
     EnvironmentId INTEGER
 );
 
--- users (#4): what a user's deletion reaches
+-- what a user's deletion reaches: leave, notifications, tag combinations, assignments, timelines and work time settings
 CREATE TABLE IF NOT EXISTS LeaveRequests (LeaveRequestId INTEGER PRIMARY KEY AUTOINCREMENT, UserId INTEGER NOT NULL);
 CREATE TABLE IF NOT EXISTS LeaveTypes (LeaveTypeId INTEGER PRIMARY KEY AUTOINCREMENT, UserId INTEGER);
 CREATE TABLE IF NOT EXISTS AnnualLeaves (AnnualLeaveId INTEGER PRIMARY KEY AUTOINCREMENT, ReceivingUserId INTEGER NOT NULL);

@@ -23,7 +23,7 @@ public class FileLoggerWriter : ILoggerProvider
         lock (_syncRoot)
         {
             Directory.CreateDirectory(_logsDir);
-            File.AppendAllText(Path.Combine(_logsDir, "ManicTimeServer_" + now.ToString("yyyyMMdd") + ".log"),
+            File.AppendAllText(Path.Combine(_logsDir, "Server_" + now.ToString("yyyyMMdd") + ".log"),
                 $"{now:yyyy-MM-dd HH:mm:ss.fff} {level} {category} {message}{Environment.NewLine}");
         }
     }
