@@ -343,13 +343,17 @@ public class UsersTests
     public async Task RenameDuplicateUsernamesAsync_GivesEachMemberOfADuplicateAccountNameItsOwnNumber()
     {
         using var server = new TestServer();
-        var users = await Task.WhenAll(new[] { "Joe", "joe " }.Select((account, i) =>
+        var users = await Task.WhenAll(new[] { "Joe", "joe ", "joe-2" }.Select((account, i) =>
             Save(server, "Windows", "S-" + i, "DOM\\joe" + i, x => x with { Domain = "DOM", AccountName = account })));
 
         await server.Get<UserService>().RenameDuplicateUsernamesAsync(default);
 
-        Assert.Equal(["joe-2", "joe-3"], await Task.WhenAll(users.Select(async x => (await Read(server, x.UserId)).AccountName)));
+        Assert.Equal(["joe-3", "joe-4", "joe-2"], await Task.WhenAll(users.Select(async x => (await Read(server, x.UserId)).AccountName)));
     }
+
+    [Fact]
+    public async Task WindowsUser_WithoutADetailsLookup_HasNoDetails() =>
+        Assert.Null(await new WindowsUser("S-1", "DOM\\joe").GetUserDetailsAsync(TimeSpan.FromSeconds(30), default));
 
     [Fact]
     public async Task AllowedOperations_DependOnCurrentUser_ArchivingAndUserType()

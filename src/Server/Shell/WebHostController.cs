@@ -75,7 +75,7 @@ namespace Server.Shell
 
                     ExecuteAndLogError(() =>
                     {
-                        var cts = new System.Threading.CancellationTokenSource();
+                        using var cts = new System.Threading.CancellationTokenSource();
                         cts.CancelAfter(TimeSpan.FromMinutes(3));
                         _startupServiceController?.StopAllServicesAsync(TimeSpan.FromMinutes(1), cts.Token).Wait(cts.Token);
                     });

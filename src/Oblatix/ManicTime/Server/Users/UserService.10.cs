@@ -19,7 +19,7 @@ public partial class UserService: IUserService
             throw new ArgumentException("UnlockUser arguments are missing.");
         }
 
-        var matches = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false);
+        var matches = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
         var match = matches.SingleOrDefault();
 
         if (match is {LockSecret: not null})

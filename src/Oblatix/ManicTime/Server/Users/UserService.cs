@@ -203,15 +203,16 @@ public partial class UserService : IUserService
                 var name = user.AccountName ?? user.Username
                     ?? throw new InvalidOperationException($"User {user.Id} has both null AccountName and null Username");
                 // The suffix starts at 2 and grows until no account name, username or email equals
-                // name+number. For example, if "bob2" is already taken, 3 is used.
+                // name+separator+number. For example, if "bob-2" is already taken, 3 is used.
                 var number = 2;
 
-                while (users.Any(x => x.AccountName == $"{name}{number}" || x.Username == $"{name}{number}" || x.Email == $"{name}{number}"))
+                while (users.Any(x => x.AccountName == $"{name}{Separator(number)}{number}" || x.Username == $"{name}{Separator(number)}{number}" || x.Email == $"{name}{Separator(number)}{number}"))
                 {
                     number++;
                 }
 
-                char separator = users.Any(x => x.FullName != null && x.FullName.Split(' ').Length > 1) ? '.' : number is >= 2 and <= 9 ? '-' : '#';
+                char Separator(int number) => users.Any(x => x.FullName != null && x.FullName.Split(' ').Length > 1) ? '.' : number is >= 2 and <= 9 ? '-' : '#';
+                char separator = Separator(number);
                 // A Windows account keeps its domain and gets a new account name. Other accounts
                 // have their account name and domain cleared. A username is written only when it
                 // was null.
@@ -230,7 +231,7 @@ public partial class UserService : IUserService
                     cancellationToken);
                 await _userDatabase.UpdateUserNameAsync(user.Id, user.Username ?? newName, cancellationToken);
                 // The number is taken now, so the next member of the group gets the next one.
-                users.Add(user with { AccountName = $"{name}{number}" });
+                users.Add(user with { AccountName = newName });
             }
         });
     }

@@ -38,7 +38,7 @@ public class WindowsUser : IUserSource {
     // timeout, a caller that never cancels still stops after 30 seconds.
     using var timeoutCancellationTokenSource = new CancellationTokenSource(timeout);
     using var combinedCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCancellationTokenSource.Token);
-    var userDetails = await _getUserDetailsBySidAsync(UserKey, combinedCancellationTokenSource.Token);
+    var userDetails = _getUserDetailsBySidAsync == null ? null : await _getUserDetailsBySidAsync(UserKey, combinedCancellationTokenSource.Token);
     return userDetails;
   }
 }

@@ -63,7 +63,7 @@ public class WindowsUserFinder : IWindowsUserFinder {
   private UserDetails GetUserDetails(string securityIdentifier, ContextType contextType) {
     try {
       using var principalContext = new PrincipalContext(contextType);
-      var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
+      using var userPrincipal = UserPrincipal.FindByIdentity(principalContext, securityIdentifier);
       if (userPrincipal != null)
         return new UserDetails(userPrincipal.DisplayName ?? userPrincipal.Name, userPrincipal.EmailAddress);
     } catch (Exception exception) {

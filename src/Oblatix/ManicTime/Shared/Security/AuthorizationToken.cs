@@ -7,7 +7,8 @@ public enum Operation
 {
     ShowAllUsers,
     ReadSettings,
-    ReadScreenshotsSettings
+    ReadScreenshotsSettings,
+    WriteScreenshotsSettings
 }
 
 /// <summary>

@@ -37,7 +37,7 @@ public class ScreenshotsSettingsController : Controller
     public async Task SaveScreenshotsSettings(bool screenshotsEnabled, string? path, bool isPathDefault, int? daysLimitValue)
     {
         // SECURITY: Validates the authorization token to ensure the caller has the required permission level before allowing screenshot settings modification.
-        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.ReadScreenshotsSettings);
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.WriteScreenshotsSettings);
 
         if (_appSettingsSnapshot.AuthenticationType() != "OpenIdConnect")
         {
