@@ -205,13 +205,14 @@ public partial class UserService : IUserService
                 // The suffix starts at 2 and grows until no account name, username or email equals
                 // name+separator+number. For example, if "bob-2" is already taken, 3 is used.
                 var number = 2;
+                var anyFullNameHasSpace = users.Any(x => x.FullName != null && x.FullName.Split(' ').Length > 1);
 
                 while (users.Any(x => x.AccountName == $"{name}{Separator(number)}{number}" || x.Username == $"{name}{Separator(number)}{number}" || x.Email == $"{name}{Separator(number)}{number}"))
                 {
                     number++;
                 }
 
-                char Separator(int number) => users.Any(x => x.FullName != null && x.FullName.Split(' ').Length > 1) ? '.' : number is >= 2 and <= 9 ? '-' : '#';
+                char Separator(int number) => anyFullNameHasSpace ? '.' : number is >= 2 and <= 9 ? '-' : '#';
                 char separator = Separator(number);
                 // A Windows account keeps its domain and gets a new account name. Other accounts
                 // have their account name and domain cleared. A username is written only when it
